@@ -1,0 +1,134 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Threading;
+
+namespace ObnoRex
+{
+    /// <summary>
+    /// Stores one JSON file per type under Config, named after the type, with writes and reads
+    /// sharing one reader-writer lock.
+    /// </summary>
+    public class ConfigBiz
+    {
+        /// <summary>
+        /// Caps the retries; the counters are never reset, so after ten failures in the object's
+        /// lifetime errors are no longer retried.
+        /// </summary>
+        private const int TryReadWriteCount = 10;
+        private string xmlPath;
+
+        // 读写锁
+        private readonly ReaderWriterLockSlim objlock;
+        private int readcount = 0;
+        private int writecount = 0;
+
+        public ConfigBiz()
+        {
+            xmlPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/";
+            objlock = new ReaderWriterLockSlim();
+        }
+
+        /// <summary>
+        /// 数据保存到Json 文件
+        /// </summary>
+        /// <typeparam name="T">类型</typeparam>
+        /// <param name="parm">数据</param>
+        /// <returns>true成功 false失败</returns>
+        public bool WriteDb<T>(object parm)
+        {
+            // Writers hold the lock exclusively, so readers never see a half-written file.
+            objlock.EnterWriteLock();
+            try
+            {
+                string filename = typeof(T).Name.ToString() + ".json";  // 文件名以类名命名
+                if (!Directory.Exists(xmlPath))
+                {
+                    Directory.CreateDirectory(xmlPath);
+                }
+
+                // File.WriteAllText below creates or truncates the file in either case, so both
+                // branches leave the same result.
+                if (!File.Exists(xmlPath + filename))
+                {
+                    FileStream stream = new FileStream(xmlPath + filename, FileMode.Create, FileAccess.ReadWrite);
+                    stream.Close();
+                }
+                else
+                {
+                    FileInfo Fi = new FileInfo(xmlPath + filename);
+                    Fi.Delete();
+                    FileStream stream = new FileStream(xmlPath + filename, FileMode.Create, FileAccess.ReadWrite);
+                    stream.Close();
+                }
+                // 直接创建路径下的文件
+                File.WriteAllText(xmlPath + filename, JsonConvert.SerializeObject(parm, Formatting.Indented));
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("write error!"+ ex.ToString());
+                if (writecount < TryReadWriteCount)
+                {
+                    Thread.Sleep(1);
+                    writecount++;
+                    // The retry re-enters the write lock on the same thread; ReaderWriterLockSlim
+                    // with default recursion policy throws on that, and the retry's result is
+                    // discarded, so false is returned.
+                    WriteDb<T>(parm);
+                }
+                return false;
+            }
+            finally
+            {
+                objlock.ExitWriteLock();
+            }
+        }
+
+        /// <summary>
+        /// 读取参数配置管理数据
+        /// </summary>
+        /// <typeparam name="T">返回数据类型</typeparam>
+        /// <returns>返回值</returns>
+        public string ReadDb<T>()
+        {
+            // A missing file is created empty and null is returned, so callers must treat null as
+            // "not configured".
+            objlock.EnterReadLock();
+            try
+            {
+                string filename = typeof(T).Name.ToString() + ".json";
+                if (!Directory.Exists(xmlPath))
+                {
+                    Directory.CreateDirectory(xmlPath);
+                }
+
+                if (!File.Exists(xmlPath + filename))
+                {
+                    FileStream stream = new FileStream(xmlPath + filename, FileMode.Create, FileAccess.ReadWrite);
+                    stream.Close();
+                    return null;
+                }
+                string strs = File.ReadAllText(xmlPath + filename);
+                return strs;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("read error!" + ex.ToString());
+                if (readcount < TryReadWriteCount)
+                {
+                    Thread.Sleep(1);
+                    readcount++;
+                    // Same recursion rule as the write retry: re-entering the read lock throws,
+                    // and the result is discarded, so null is returned.
+                    ReadDb<T>();
+                }
+                return null;
+            }
+            finally
+            {
+                objlock.ExitReadLock();
+            }
+        }
+    }
+}
