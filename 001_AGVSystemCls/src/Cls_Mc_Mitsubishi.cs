@@ -11,7 +11,7 @@ namespace AGVSystem.Cls
     /// flag that the receive handler clears, so only one request per instance may be in flight at a
     /// time.
     /// </summary>
-    class Cls_Mc_Mitsubishi
+    public class Cls_Mc_Mitsubishi
     {
         #region 构造函数
         /// <summary>
@@ -140,6 +140,7 @@ namespace AGVSystem.Cls
             {
                 flag = false;
             }
+            this.connected = false;
             return flag;
         }
         #endregion
@@ -147,8 +148,8 @@ namespace AGVSystem.Cls
         #region OnConnect
         private void OnConnect(object sender, SocketAsyncEventArgs e)
         {
-            autoConnectEvent.Set();
             this.connected = e.SocketError == SocketError.Success;
+            autoConnectEvent.Set();
         }
         #endregion
 
@@ -437,7 +438,7 @@ namespace AGVSystem.Cls
                 num++;
             }
 
-            if (num < 1000)
+            if (SendOrRev2 == 0)
             {
                 try
                 {
@@ -498,8 +499,8 @@ namespace AGVSystem.Cls
             instruct[19] = System.Convert.ToByte(length % 256); // 读取几个数据
             instruct[20] = System.Convert.ToByte(length / 256);
 
-            Send(instruct);
             SendOrRev = 2;
+            Send(instruct);
 
             int num = 0;
 
@@ -509,14 +510,14 @@ namespace AGVSystem.Cls
                 Thread.Sleep(1);            //释放cpu,执行权让其他线程执行
                 num++;
             }
-            if (num < 1000)
+            if (SendOrRev == 0)
             {
                 try
                 {
-                    if (RecvBack[0] == 0xD0 && RecvBack[5] == 3 && RecvBack[7] == 22 && RecvBack[10] == 0)
+                    if (RecvBack[0] == 0xD0 && RecvBack[5] == 3 && RecvBack[7] == 2 + 2 * length && RecvBack[10] == 0)
                     {
                         Recv = true;
-                        for (int i = 0; i < 10; i++)
+                        for (int i = 0; i < length; i++)
                         {
                             // Each word is two bytes, low byte first, starting at byte 11. For
                             // example, bytes 0x2C, 0x01 give 44 + 1*256 = 300.

@@ -4,7 +4,7 @@ namespace AGVSystem.Cls
     /// Wraps one S7Client. A library result of 0 means success and every other code becomes false,
     /// so the specific error code is not kept.
     /// </summary>
-    class Cls_Profinet_Siemens
+    public class Cls_Profinet_Siemens
     {
         s7api.net.S7Client client_profinet = new s7api.net.S7Client();
 

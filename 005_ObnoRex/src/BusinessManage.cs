@@ -104,6 +104,7 @@ namespace ObnoRex
                 // A file holding JSON null deserializes to null, leaving _apiModel null; the
                 // getter then rebuilds the defaults.
                 apiModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiModel>(result);
+                new Nancy.Hosting.Self.NancyHost(new Uri(apiModel.sendUrl)).Start();
                 WriteTxt.SaveLog1("启动api！", "插件日志", "插件日志");
             }
             catch (Exception ex)

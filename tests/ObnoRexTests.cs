@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Threading;
+using Newtonsoft.Json;
+using ObnoRex;
+using Stubs;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 整个测试运行只能有一个 BusinessManage 占用 sendUrl 的端口，协调服务器替身也只起一个
+    /// </summary>
+    public class ObnoRexFixture : IDisposable
+    {
+        public readonly Coordinator Coordinator;
+        public readonly BusinessManage Manage;
+
+        public ObnoRexFixture()
+        {
+            Manage = new BusinessManage();
+            Coordinator = new Coordinator().Start(Manage.apiModel.requestUrl);
+        }
+
+        public void Dispose()
+        {
+            Coordinator.Stop();
+        }
+    }
+
+    public class ConfigType
+    {
+        public string Name { get; set; }
+        public int Count { get; set; }
+    }
+
+    public class NeverWrittenType
+    {
+    }
+
+    public class ObnoRexTests : IClassFixture<ObnoRexFixture>
+    {
+        private readonly BusinessManage manage;
+        private readonly Coordinator coordinator;
+        private readonly ConnectedManager web = new ConnectedManager();
+
+        public ObnoRexTests(ObnoRexFixture fixture)
+        {
+            manage = fixture.Manage;
+            coordinator = fixture.Coordinator;
+        }
+
+        private ResponseModel SendPermission(string body)
+        {
+            return JsonConvert.DeserializeObject<ResponseModel>(web.PostForUrl(manage.apiModel.sendUrl + "api/sendpermission", body));
+        }
+
+        [Fact]
+        public void GetAnswersTestApiWithId()
+        {
+            Assert.Equal("test Api42", web.GetUrl(manage.apiModel.sendUrl + "api/get?id=42"));
+            Assert.Equal("test Api", web.GetUrl(manage.apiModel.sendUrl + "api/get"));
+            Assert.Equal("-2", web.GetUrl(manage.apiModel.sendUrl + "api/none"));
+        }
+
+        [Fact]
+        public void SendPermissionAcceptsKnownPointsOnly()
+        {
+            Assert.Equal(0, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = "1", interchangePointCode = "280" })).code);
+            Assert.Equal(0, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = "1", interchangePointCode = "282" })).code);
+            Assert.Equal(-2, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = "1", interchangePointCode = "281" })).code);
+            Assert.Equal(-1, SendPermission("not json").code);
+            Assert.Equal(-1, SendPermission("{}").code);
+        }
+
+        [Fact]
+        public void CrossingIsGrantedToOneAgvUntilItLeaves()
+        {
+            Assert.True(manage.RequestLeaved("101", "500"));
+            Assert.True(manage.RequestLeaved("101", "500"));
+            Assert.False(manage.RequestLeaved("102", "500"));
+            Assert.False(manage.RequestLeaved("102", ""));
+            Assert.True(manage.ByLeaved("101", "500", "501"));
+            Assert.True(manage.RequestLeaved("102", "500"));
+        }
+
+        [Fact]
+        public void RequestIsRepeatedInBackgroundUntilGranted()
+        {
+            Assert.True(manage.RequestLeaved("201", "600"));
+            manage.Request("202", "600", new AgvState { agvid = 202, state = E_State.开始 });
+            Thread.Sleep(1500);
+            Assert.True(manage.ByLeaved("201", "600", "601"));
+            for (int i = 0; i < 50 && coordinator.Holder("600") != "202"; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal("202", coordinator.Holder("600"));
+        }
+
+        [Fact]
+        public void ConfigIsWrittenAndReadBack()
+        {
+            ConfigBiz config = new ConfigBiz();
+            Assert.True(config.WriteDb<ConfigType>(new ConfigType { Name = "路口", Count = 3 }));
+            ConfigType read = JsonConvert.DeserializeObject<ConfigType>(config.ReadDb<ConfigType>());
+            Assert.Equal("路口", read.Name);
+            Assert.Equal(3, read.Count);
+            File.Delete(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/NeverWrittenType.json");
+            Assert.Null(config.ReadDb<NeverWrittenType>());
+            Assert.Equal("", config.ReadDb<NeverWrittenType>());
+        }
+
+        [Fact]
+        public void PostForUrlReportsEmptyUrlAndClosedPort()
+        {
+            Assert.Equal("-1", web.PostForUrl("", "{}"));
+            Assert.Equal("-2", web.PostForUrl("http://127.0.0.1:1/", "{}"));
+        }
+    }
+}
