@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using Newtonsoft.Json;
 using ObnoRex;
 using Stubs;
@@ -68,7 +69,10 @@ namespace Tests
         {
             Assert.Equal(0, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = "1", interchangePointCode = "280" })).code);
             Assert.Equal(0, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = "1", interchangePointCode = "282" })).code);
-            Assert.Equal(-2, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = "1", interchangePointCode = "281" })).code);
+            string equipment = Guid.NewGuid().ToString();
+            Assert.Equal(-2, SendPermission(JsonConvert.SerializeObject(new SendModel { equipmentCode = equipment, interchangePointCode = "281" })).code);
+            string log = Application.StartupPath + "\\log\\" + DateTime.Now.ToString("yyyyMMdd") + "\\插件日志\\api日志_.log";
+            Assert.Contains(equipment, File.ReadAllText(log));
             Assert.Equal(-1, SendPermission("not json").code);
             Assert.Equal(-1, SendPermission("{}").code);
         }
