@@ -31,10 +31,9 @@ namespace Automation.BDaq
         public const string Description = "PCI-1730,BID#0";
         public static readonly byte[] Outputs = new byte[2];
 
-        public static DeviceInformation Select(DeviceInformation info)
+        public static void Select(DeviceInformation info)
         {
             if (info == null || info.Description != Description) throw new ArgumentException("找不到板卡：" + (info == null ? "" : info.Description));
-            return info;
         }
 
         public static ErrorCode Read(int port, out byte data)
@@ -48,11 +47,12 @@ namespace Automation.BDaq
 
     public class InstantDiCtrl
     {
-        private DeviceInformation device;
+        /// <summary>
+        /// 选择板卡，描述不是这块卡时抛出异常
+        /// </summary>
         public DeviceInformation SelectedDevice
         {
-            get { return device; }
-            set { device = Card.Select(value); }
+            set { Card.Select(value); }
         }
 
         public ErrorCode SnapStart()
@@ -68,11 +68,12 @@ namespace Automation.BDaq
 
     public class InstantDoCtrl
     {
-        private DeviceInformation device;
+        /// <summary>
+        /// 选择板卡，描述不是这块卡时抛出异常
+        /// </summary>
         public DeviceInformation SelectedDevice
         {
-            get { return device; }
-            set { device = Card.Select(value); }
+            set { Card.Select(value); }
         }
 
         public ErrorCode Read(int port, out byte data)

@@ -60,6 +60,10 @@ namespace Nancy.Hosting.Self
     {
         private readonly Uri baseUri;
         private readonly HttpListener listener = new HttpListener();
+        /// <summary>
+        /// 启动时已加载程序集中的 NancyModule 子类
+        /// </summary>
+        private List<Type> moduleTypes;
 
         public NancyHost(Uri baseUri)
         {
@@ -70,6 +74,7 @@ namespace Nancy.Hosting.Self
 
         public void Start()
         {
+            moduleTypes = ModuleTypes().ToList();
             Stubs.HttpServer.Serve(listener, Handle);
         }
 
@@ -99,7 +104,7 @@ namespace Nancy.Hosting.Self
             string key = context.Request.HttpMethod + " " + path.Trim('/');
             try
             {
-                foreach (Type type in ModuleTypes())
+                foreach (Type type in moduleTypes)
                 {
                     NancyModule module = (NancyModule)Activator.CreateInstance(type);
                     Func<dynamic, object> action;
