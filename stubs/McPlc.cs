@@ -1,6 +1,5 @@
 // 替代品：三菱 PLC 替身，按 MC 协议 3E 二进制帧读写 D 寄存器（Stubs.exe mc PORT）
 using System;
-using System.IO;
 using System.Net.Sockets;
 
 namespace Stubs
