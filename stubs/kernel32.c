@@ -77,11 +77,8 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     size_t n = strlen(v);
     char *text = read_all(file);
     const char *end, *sec_end;
-    if (text && find(text, section, key, &end, &v, &n, &sec_end) == NULL)
-    {
-        v = def ? def : "";
-        n = strlen(v);
-    }
+    /* 找不到时 v 与 n 不变，仍是默认值 */
+    if (text) find(text, section, key, &end, &v, &n, &sec_end);
     if (size <= 0) { free(text); return 0; }
     if (n > (size_t)size - 1) n = (size_t)size - 1;
     memcpy(ret, v, n);
