@@ -87,7 +87,7 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     return (int)n;
 }
 
-long WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file)
+int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file)
 {
     char *text = read_all(file);
     if (!text) text = calloc(1, 1);

@@ -6,10 +6,6 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>
-    /// Cls_Mc_Mitsubishi 的连接信号是静态的，这些测试放在一个集合里依次运行
-    /// </summary>
-    [Collection("Mitsubishi")]
     public class MitsubishiTests
     {
         private static Cls_Mc_Mitsubishi Open(McPlc plc)
@@ -37,15 +33,33 @@ namespace Tests
         }
 
         [Fact]
-        public void WriteAfterCloseFails()
+        public void WriteAndReadAfterCloseFailUntilReopened()
         {
             McPlc plc = (McPlc)new McPlc().Start(0);
             Cls_Mc_Mitsubishi client = Open(plc);
             Assert.True(client.WritePlcData(600, 7));
+            int[] values;
+            Assert.True(client.ReadPlcData(600, 1, out values));
             Assert.True(client.CloseLinkPLC());
             Assert.False(client.WritePlcData(600, 8));
+            Assert.False(client.ReadPlcData(600, 1, out values));
             Assert.Equal(7, plc.D[600]);
+            Assert.True(client.OpenLinkPLC());
+            Assert.True(client.WritePlcData(600, 9));
+            Assert.Equal(9, plc.D[600]);
+            client.CloseLinkPLC();
             plc.Stop();
+        }
+
+        [Fact]
+        public void ConnectFailsWhenRefusedAndOutlivesAnotherClientsDispose()
+        {
+            McPlc plc = (McPlc)new McPlc().Start(0);
+            new Cls_Mc_Mitsubishi("127.0.0.1", plc.Port, 0).Dispose();
+            Cls_Mc_Mitsubishi client = Open(plc);
+            client.CloseLinkPLC();
+            plc.Stop();
+            Assert.False(client.OpenLinkPLC());
         }
     }
 

@@ -31,9 +31,9 @@ namespace AGVSystem.Cls
 
         #region 变量
         /// <summary>
-        /// Static, so all instances share one connect signal.
+        /// 每个实例各有一个连接信号
         /// </summary>
-        private static AutoResetEvent autoConnectEvent = new AutoResetEvent(false);
+        private AutoResetEvent autoConnectEvent = new AutoResetEvent(false);
         #endregion
 
         #region 连接客户端
@@ -41,16 +41,22 @@ namespace AGVSystem.Cls
         #region connect(端口连接
         private bool Connect()
         {
+            // 关闭过的Socket不能再连接，每次连接用新的Socket
+            clientSocket.Close();
+            clientSocket = new Socket(hostEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             using (SocketAsyncEventArgs args = new SocketAsyncEventArgs())
             {
                 args.UserToken = clientSocket;
                 args.RemoteEndPoint = hostEndPoint;
                 args.Completed += OnConnect;
-                clientSocket.ConnectAsync(args);
+                // 清掉上一次超时的连接迟到的信号
+                autoConnectEvent.Reset();
+                if (!clientSocket.ConnectAsync(args)) OnConnect(clientSocket, args);
                 // Waits at most 1000 ms for OnConnect; on timeout this returns false while the
-                // async connect may still be pending.
+                // async connect may still be pending. A refused connect also signals, so the
+                // result is taken from connected.
                 bool isConnected = autoConnectEvent.WaitOne(1000);
-                if (isConnected)
+                if (isConnected && this.connected)
                 {
                     // The receive args are created only after a successful connect, so Listen must
                     // not run before this point.
@@ -74,7 +80,7 @@ namespace AGVSystem.Cls
         private void Listen()
         {
             Socket socketClient = listenerSocketAsyncEventArgs.UserToken as Socket;
-            socketClient.ReceiveAsync(listenerSocketAsyncEventArgs);
+            if (!socketClient.ReceiveAsync(listenerSocketAsyncEventArgs)) OnReceive(socketClient, listenerSocketAsyncEventArgs);
         }
 
         private void Send(byte[] message)
@@ -91,8 +97,8 @@ namespace AGVSystem.Cls
                 lock (s_lst)
                 {
                     // Take the most recently returned args. An args object goes back to the pool
-                    // only from its Completed handler, so it is reused only after its earlier send
-                    // has finished.
+                    // only from its Completed handler or after a send that completed at once, so it
+                    // is reused only after its earlier send has finished.
                     if (s_lst.Count > 0)
                     {
                         senderSocketAsyncEventArgs = s_lst[s_lst.Count - 1];
@@ -114,7 +120,14 @@ namespace AGVSystem.Cls
                     };
                 }
                 senderSocketAsyncEventArgs.SetBuffer(byteMessage, 0, byteMessage.Length);
-                clientSocket.SendAsync(senderSocketAsyncEventArgs);
+                if (!clientSocket.SendAsync(senderSocketAsyncEventArgs))
+                {
+                    // 同步完成时不触发Completed，直接放回对象池
+                    lock (s_lst)
+                    {
+                        s_lst.Add(senderSocketAsyncEventArgs);
+                    }
+                }
                 #endregion
             }
             else
@@ -156,6 +169,8 @@ namespace AGVSystem.Cls
         #region OnReceive
         private void OnReceive(object sender, SocketAsyncEventArgs e)
         {
+            // 重连后，旧Socket上的接收迟到完成，不再处理
+            if (e.UserToken != clientSocket) return;
             if (e.BytesTransferred != 0)
             {
                 // The whole 255-byte buffer is passed on, not just the BytesTransferred bytes, so
@@ -272,8 +287,10 @@ namespace AGVSystem.Cls
         public bool OpenLinkPLC()
         {
             bool Recvba=false;
-            // Handlers are added on every call, so calling this twice on one instance runs each
-            // handler twice per event.
+            // 先移除再订阅，重新打开时每个事件处理只订阅一次
+            StartListenThread -= OmronFINS_StartListenThread;
+            OnMsgReceived -= OmronFINS_OnMsgReceived;
+            OnSended -= OmronFINS_OnSended;
             StartListenThread += OmronFINS_StartListenThread;
             OnMsgReceived += OmronFINS_OnMsgReceived;
             OnSended += OmronFINS_OnSended;
@@ -294,7 +311,7 @@ namespace AGVSystem.Cls
 
         #region 关闭PLC,释放资源
         /// <summary>
-        /// This also closes the static connect event, which every instance shares.
+        /// 同时关闭本实例的连接信号
         /// </summary>
         public void Dispose()
         {

@@ -12,7 +12,7 @@ namespace AGVSystem.Cls
         /// 写入ini
         /// </summary>
         /// <returns></returns>
-        public static extern long WritePrivateProfileString(
+        public static extern int WritePrivateProfileString(
             string section, string key, string val, string filePath);
 
         [DllImport("kernel32")]
