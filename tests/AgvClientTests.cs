@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Stubs;
 using Xunit;
 
@@ -40,7 +44,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ReadAfterCloseFails()
+        public void ReadAfterCloseFailsUntilReopened()
         {
             OmronPlc plc = (OmronPlc)new OmronPlc().Start(0);
             AgvClient.AgvClient client = Open(plc);
@@ -49,7 +53,65 @@ namespace Tests
             int value;
             Assert.Equal(-1, client.ReadPlcDMValue("00", 1, out value));
             Assert.Equal(-1, value);
+            Assert.True(client.OpenLinkPLC());
+            Assert.Equal(0, client.ReadPlcDMValue("00", 1, out value));
+            Assert.Equal(1, value);
+            client.CloseLinkPLC();
             plc.Stop();
+            Assert.False(client.OpenLinkPLC());
+        }
+
+        /// <summary>
+        /// 只接一个连接的 PLC：依次读每条指令（到 CR 为止），等 delays[i] 毫秒后送出 replies[i]，应答在 '|' 处分两次送出
+        /// </summary>
+        private static int ScriptedPlc(int[] delays, params string[] replies)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Thread thread = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    for (int i = 0; i < replies.Length; i++)
+                    {
+                        while (stream.ReadByte() != '\r')
+                        {
+                        }
+                        Thread.Sleep(delays[i]);
+                        foreach (string piece in replies[i].Split('|'))
+                        {
+                            stream.Write(Encoding.ASCII.GetBytes(piece), 0, piece.Length);
+                            Thread.Sleep(100);
+                        }
+                    }
+                }
+                listener.Stop();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void ReplySplitAcrossSegmentsIsJoined()
+        {
+            AgvClient.AgvClient client = new AgvClient.AgvClient("127.0.0.1", ScriptedPlc(new[] { 0 }, "@00RD00|002A25*\r"));
+            Assert.True(client.OpenLinkPLC());
+            int value;
+            Assert.Equal(0, client.ReadPlcDMValue("00", 1, out value));
+            Assert.Equal(0x2A, value);
+        }
+
+        [Fact]
+        public void LateReplyIsNotTakenForTheNextRead()
+        {
+            AgvClient.AgvClient client = new AgvClient.AgvClient("127.0.0.1", ScriptedPlc(new[] { 700, 0 }, "@00RD00000157*\r", "@00RD00000254*\r"));
+            Assert.True(client.OpenLinkPLC());
+            int value;
+            Assert.Equal(-1, client.ReadPlcDMValue("00", 1, out value));
+            Assert.Equal(0, client.ReadPlcDMValue("00", 2, out value));
+            Assert.Equal(2, value);
         }
     }
 }

@@ -40,9 +40,14 @@ namespace AgvClient
         /// 2 等待状态2应答
         /// 3 等待读DM应答
         /// 4 等待读HR应答
+        /// 5 指令超时，等它迟到的应答
         /// </summary>
         byte SendOrRecv;
         private SocketAsyncEventArgs lisnterSocketAsyncEventArgs;
+        /// <summary>
+        /// 已收到、还没到CR的应答部分
+        /// </summary>
+        byte[] received = new byte[0];
         //启动监听事件
         public delegate void StartListeHandler();
         //接受信息事件
@@ -67,23 +72,28 @@ namespace AgvClient
         //plc连接
         private bool Connect()
         {
+            // 关闭过的Socket不能再连接，每次连接用新的Socket
+            clientSocket.Close();
+            clientSocket = new Socket(hostEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            received = new byte[0];
+            this.SendOrRecv = (byte)0;
             using (SocketAsyncEventArgs connectSocketAsyncEventArgs = new SocketAsyncEventArgs())
             {
                 connectSocketAsyncEventArgs.UserToken = clientSocket;
                 connectSocketAsyncEventArgs.RemoteEndPoint = hostEndPoint;
                 //连接到远程主机上后的事件处理，包括连接成功和失败 
                 connectSocketAsyncEventArgs.Completed += new System.EventHandler<SocketAsyncEventArgs>(OnConnect);
-                //连接完成时触发OnConnect事件  
-                clientSocket.ConnectAsync(connectSocketAsyncEventArgs);
+                //连接完成时触发OnConnect事件，同步完成时不触发，直接调用
+                if (!clientSocket.ConnectAsync(connectSocketAsyncEventArgs)) OnConnect(clientSocket, connectSocketAsyncEventArgs);
                 //阻塞当前线程，最多等待1秒  
                 bool connectSucess = autoConnectEvent.WaitOne(1000);
-                //连接成功
-                if (connectSucess)
+                //连接成功（连接失败也会触发事件，所以还要看connected）
+                if (connectSucess && connected)
                 {
                     //新建接收监听，监听完成事件，监听事件为 OnReceive，监听对象为lisnterSocketAsyncEventArgs
                     lisnterSocketAsyncEventArgs = new SocketAsyncEventArgs();
                     // Each receive reads at most 50 bytes, so a longer reply arrives in pieces.
-                    // Each piece is handled as a separate message.
+                    // OnReceive joins the pieces until the closing CR.
                     byte[] buffer = new byte[50];
                     lisnterSocketAsyncEventArgs.UserToken = clientSocket;
                     lisnterSocketAsyncEventArgs.SetBuffer(buffer, 0, buffer.Length);
@@ -163,10 +173,13 @@ namespace AgvClient
                 {
                     try
                     {
-                        ((Socket)lisnterSocketAsyncEventArgs.UserToken).ReceiveAsync(lisnterSocketAsyncEventArgs);
+                        //同步完成时不触发Completed，直接处理
+                        if (!((Socket)lisnterSocketAsyncEventArgs.UserToken).ReceiveAsync(lisnterSocketAsyncEventArgs)) OnReceive(clientSocket, lisnterSocketAsyncEventArgs);
                     }
                     catch (Exception)
                     {
+                        //无法再接收，按断开处理
+                        this.connected = false;
                     }
                 }
             }
@@ -204,6 +217,8 @@ namespace AgvClient
         /// <param name="e"></param>
         private void OnReceive(object sender, SocketAsyncEventArgs e)
         {
+            // 重连后，旧Socket上的接收迟到完成，不再处理
+            if (e.UserToken != clientSocket) return;
             // Zero bytes means the peer closed the connection; a one-byte zero array is raised to
             // signal this to the reply handler.
             if (e.BytesTransferred == 0)//对端关闭了连接，需要断掉本端的连接
@@ -230,15 +245,18 @@ namespace AgvClient
             }
             else
             {
-                //plc接收到的指令
-                byte[] info = new byte[e.BytesTransferred];
+                //plc接收到的指令，接在之前收到的部分后面
+                byte[] info = new byte[received.Length + e.BytesTransferred];
+                received.CopyTo(info, 0);
                 // The buffer is reused for the next receive, so the bytes are copied out before
                 // Listen is called again.
                 for (int i = 0; i < e.BytesTransferred; i++)
                 {
-                    info[i] = e.Buffer[i];
+                    info[received.Length + i] = e.Buffer[i];
                 }
-                OnMsgReceived(info);
+                //应答以CR结尾，没收完时留到下一次接收
+                received = info[info.Length - 1] == (byte)'\r' ? new byte[0] : info;
+                if (received.Length == 0) OnMsgReceived(info);
                 // The receive is re-armed after each message; without this no further replies are
                 // read.
                 Listen();
@@ -282,6 +300,11 @@ namespace AgvClient
                     this.SendOrRecv = (byte)0;
 
                 }
+                else if (this.SendOrRecv == (byte)5)
+                {
+                    //超时指令迟到的应答，丢弃
+                    this.SendOrRecv = (byte)0;
+                }
             }
             else
             {
@@ -315,8 +338,9 @@ namespace AgvClient
         public bool OpenLinkPLC()
         {
             bool ret = false;
-            // Each call adds the handlers again, so calling this twice makes every reply be
-            // processed twice.
+            // 先移除再订阅，重新打开时每个事件处理只订阅一次
+            this.StartListen -= new StartListeHandler(this.OmrlonSocketClient_StartListen);
+            this.OnMsgReceived -= new ReceiveMsgHandler(this.OmrlonSocketClient_OnMsgReceived);
             this.StartListen += new StartListeHandler(this.OmrlonSocketClient_StartListen);
             this.OnMsgReceived += new ReceiveMsgHandler(this.OmrlonSocketClient_OnMsgReceived);
             ret = this.Connect();
@@ -378,6 +402,11 @@ namespace AgvClient
             // and CR. The FCS covers everything from '@' through the data.
             ms += FCS(ms) + "*" + '\r';
 
+            // 上一条指令超时时，先等它迟到的应答（最多500毫秒）
+            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
+            {
+                Thread.Sleep(1);
+            }
             // The state must be set before Send, otherwise a fast reply could arrive while the
             // state is still 0 and be dropped.
             this.SendOrRecv = (byte)1;
@@ -411,9 +440,9 @@ namespace AgvClient
             }
             else
             {
-                // On timeout the state is reset so a late reply is not stored as the answer to the
-                // next command.
-                SendOrRecv = (byte)0;
+                // On timeout the state becomes 5, so a late reply is dropped instead of being
+                // stored as the answer to the next command.
+                SendOrRecv = (byte)5;
             }
             return writeState;
         }
@@ -440,6 +469,11 @@ namespace AgvClient
             ms = "@" + PlcNo + "RD" + mAddress + "0001";
             ms += FCS(ms) + "*" + '\r';
 
+            // 上一条指令超时时，先等它迟到的应答（最多500毫秒）
+            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
+            {
+                Thread.Sleep(1);
+            }
             this.SendOrRecv = (byte)3;
             int timeCount = 0;
             Send(ms);
@@ -469,7 +503,7 @@ namespace AgvClient
             }
             else
             {
-                SendOrRecv = (byte)0;
+                SendOrRecv = (byte)5;
             }
             return readState;
         }
@@ -497,6 +531,11 @@ namespace AgvClient
             ms = "@" + PlcNo + "RH" + mAddress + "0001";
             ms += FCS(ms) + "*" + '\r';
 
+            // 上一条指令超时时，先等它迟到的应答（最多500毫秒）
+            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
+            {
+                Thread.Sleep(1);
+            }
             this.SendOrRecv = (byte)4;
             int timeCount = 0;
             Send(ms);
@@ -520,7 +559,7 @@ namespace AgvClient
             }
             else
             {
-                SendOrRecv = (byte)0;
+                SendOrRecv = (byte)5;
             }
             return readState;
         }
@@ -529,12 +568,8 @@ namespace AgvClient
         /// </summary>
         public void Dispose()
         {
-            // The socket is closed only while it is still connected, and connected is left
-            // unchanged.
-            if (this.clientSocket.Connected)
-            {
-                this.clientSocket.Close();
-            }
+            // The socket is closed whether or not it connected, and connected is left unchanged.
+            this.clientSocket.Close();
         }
     }
 }
