@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -86,6 +87,27 @@ namespace Tests
         }
 
         [Fact]
+        public void BlockCrossWaitsWhilePathResetChangesTheTable()
+        {
+            DataSet ds = CrossInfo("1");
+            Crossing.Crossing.BlockCross(1, 10, 7, ds);
+            bool started = false;
+            bool doneDuringReset = true;
+            Task<int> other = null;
+            ds.Tables[0].ColumnChanged += (sender, e) =>
+            {
+                if (started) return;
+                started = true;
+                other = Task.Run(() => Crossing.Crossing.BlockCross(3, 30, 8, ds));
+                doneDuringReset = other.Wait(300);
+            };
+            Assert.Equal(1, Crossing.Crossing.Path_Reset(1, 11, 7, ds, Relation(), 1));
+            Assert.False(doneDuringReset);
+            Assert.Equal(1, other.Result);
+            Assert.Equal("8", Holder(ds, 2));
+        }
+
+        [Fact]
         public void PathIdZeroWorksAsBlockCross()
         {
             DataSet ds = CrossInfo("1");
@@ -95,7 +117,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SaveLogAppendsLineToDayFile()
+        public void SaveLogAppendsLineToDayFileAndGivesUpWhileItIsLocked()
         {
             // MONO_IOMAP 只映射文件路径、不映射目录检查，所以先建好映射后的日志目录
             Directory.CreateDirectory("c:/AGV_LOG");
@@ -104,6 +126,11 @@ namespace Tests
             Crossing.LogFile.SaveLog(message);
             string[] lines = File.ReadAllLines(file);
             Assert.EndsWith(message, lines[lines.Length - 1]);
+            using (new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.None))
+            {
+                Crossing.LogFile.SaveLog(message + " locked");
+            }
+            Assert.DoesNotContain(message + " locked", File.ReadAllText(file));
         }
     }
 }

@@ -10,8 +10,8 @@ namespace Crossing
     public class Crossing
     {
         /// <summary>
-        /// Guards Path_Reset only; BlockCross and its variants take obj_blockcross, so the two
-        /// locks do not exclude each other.
+        /// Guards Path_Reset; obj_blockcross is this same object, so Path_Reset and the
+        /// BlockCross variants exclude each other.
         /// </summary>
         private static object obj = new object();
         /// <summary>
@@ -82,9 +82,10 @@ namespace Crossing
             }
         }
         /// <summary>
-        /// Shared by all four BlockCross variants, so they serialise against one another.
+        /// Shared by all four BlockCross variants and Path_Reset, so they serialise against one
+        /// another.
         /// </summary>
-        static object obj_blockcross = new object();
+        static object obj_blockcross = obj;
 
         public static int BlockCross(int AssemblyLineID, int LandMarkID, int agv_no, DataSet ds_CrossInfo)
         {

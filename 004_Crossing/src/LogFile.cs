@@ -5,7 +5,11 @@ namespace Crossing
 {
     public class LogFile
     {
-        public static void SaveLog(string fileMsg)
+        /// <summary>
+        /// 写失败时最多重试的次数
+        /// </summary>
+        private const int TryWriteCount = 10;
+        public static void SaveLog(string fileMsg, int tryCount = 0)
         {
             try
             {
@@ -23,9 +27,12 @@ namespace Crossing
             }
             catch (Exception)
             {
-                // Retries by recursion with no limit, so a lasting failure such as a denied path
-                // repeats until the stack overflows.
-                SaveLog(fileMsg);
+                // Retries by recursion at most TryWriteCount times; after a lasting failure such
+                // as a denied path the line is dropped.
+                if (tryCount < TryWriteCount)
+                {
+                    SaveLog(fileMsg, tryCount + 1);
+                }
             }
         }
         /// <summary>
@@ -35,9 +42,9 @@ namespace Crossing
         /// <returns></returns>
         private static String GetCurrentTimeString()
         {
-            // DateTime.Now is read twice, so the milliseconds may come from a slightly later
-            // instant than the seconds.
-            return DateTime.Now.ToString() + "." + DateTime.Now.Millisecond.ToString("000") + "     ";
+            // DateTime.Now is read once, so the seconds and the milliseconds come from one instant.
+            DateTime now = DateTime.Now;
+            return now.ToString() + "." + now.Millisecond.ToString("000") + "     ";
         }
         /// <summary>
         /// 获取文件路径
