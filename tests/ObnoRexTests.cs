@@ -39,6 +39,10 @@ namespace Tests
     {
     }
 
+    public class FolderInTheWay
+    {
+    }
+
     public class ObnoRexTests : IClassFixture<ObnoRexFixture>
     {
         private readonly BusinessManage manage;
@@ -113,6 +117,30 @@ namespace Tests
             File.Delete(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/NeverWrittenType.json");
             Assert.Null(config.ReadDb<NeverWrittenType>());
             Assert.Equal("", config.ReadDb<NeverWrittenType>());
+            // 文件的位置被一个目录占着，读写都一直失败
+            Directory.CreateDirectory(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/FolderInTheWay.json");
+            Assert.False(config.WriteDb<FolderInTheWay>(new FolderInTheWay()));
+            Assert.Null(config.ReadDb<FolderInTheWay>());
+        }
+
+        [Fact]
+        public void LogWritesGiveUpWhileTheLogFileIsLocked()
+        {
+            string day = DateTime.Now.ToString("yyyyMMdd");
+            // MONO_IOMAP 只映射文件路径、不映射目录检查，所以先建好映射后的日志目录
+            Directory.CreateDirectory("c:/pathlog");
+            Directory.CreateDirectory("c:/neclog/" + day);
+            WriteTxt.SaveLog1("建立日志目录", "锁定日志");
+            string[] files = { Application.StartupPath + "\\log\\" + day + "\\插件日志\\锁定日志_.log", "c:\\pathlog\\" + day + "_.log", "c:\\neclog\\" + day + "\\锁定日志_.log" };
+            Action[] writes = { () => WriteTxt.SaveLog1("锁定时写入", "锁定日志"), () => WriteTxt.SaveLog2("锁定时写入"), () => WriteTxt.SaveLog3("锁定时写入", "锁定日志") };
+            for (int i = 0; i < files.Length; i++)
+            {
+                using (new FileStream(files[i], FileMode.Append, FileAccess.Write, FileShare.None))
+                {
+                    writes[i]();
+                }
+                Assert.DoesNotContain("锁定时写入", File.ReadAllText(files[i]));
+            }
         }
 
         [Fact]

@@ -26,7 +26,8 @@ namespace ObnoRex
         public ConfigBiz()
         {
             xmlPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/";
-            objlock = new ReaderWriterLockSlim();
+            // 重试时同一线程再次进入锁
+            objlock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         }
 
         /// <summary>
@@ -72,10 +73,9 @@ namespace ObnoRex
                 {
                     Thread.Sleep(1);
                     writecount++;
-                    // The retry re-enters the write lock on the same thread; ReaderWriterLockSlim
-                    // with default recursion policy throws on that, and the retry's result is
-                    // discarded, so false is returned.
-                    WriteDb<T>(parm);
+                    // The retry re-enters the write lock on the same thread, which the lock's
+                    // recursion policy allows, and its result is returned.
+                    return WriteDb<T>(parm);
                 }
                 return false;
             }
@@ -119,9 +119,9 @@ namespace ObnoRex
                 {
                     Thread.Sleep(1);
                     readcount++;
-                    // Same recursion rule as the write retry: re-entering the read lock throws,
-                    // and the result is discarded, so null is returned.
-                    ReadDb<T>();
+                    // Same recursion rule as the write retry: the read lock is re-entered and the
+                    // retry's result is returned.
+                    return ReadDb<T>();
                 }
                 return null;
             }

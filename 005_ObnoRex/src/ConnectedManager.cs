@@ -25,6 +25,7 @@ namespace ObnoRex
             Ping p = new Ping();
             Uri uri = new Uri(url);
             PingReply pr = p.Send(uri.Host, 150);
+            p.Dispose();
             if (pr.Status == IPStatus.Success)
             {
                 return true;

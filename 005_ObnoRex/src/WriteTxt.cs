@@ -6,12 +6,16 @@ namespace ObnoRex
 {
     public class WriteTxt
     {
+        /// <summary>
+        /// 写失败时最多重试的次数
+        /// </summary>
+        private const int TryWriteCount = 10;
         private static object obj_saveLog1 = new object();
         /// <summary>
         /// Appends one line prefixed with the local time to
         /// log\yyyyMMdd\Assembly_name\filename_.log under the startup folder.
         /// </summary>
-        public static void SaveLog1(string fileMsg, string filename = "插件日志", string Assembly_name = "插件日志")
+        public static void SaveLog1(string fileMsg, string filename = "插件日志", string Assembly_name = "插件日志", int tryCount = 0)
         {
             // The file is opened and closed on every call, and one shared lock keeps lines from
             // interleaving.
@@ -32,9 +36,12 @@ namespace ObnoRex
                 }
                 catch (Exception ex)
                 {
-                    // Retries recursively with no limit while holding the lock; a lasting IO error
-                    // recurses until the stack overflows.
-                    SaveLog1(fileMsg, filename, Assembly_name);
+                    // Retries recursively at most TryWriteCount times while holding the lock; after
+                    // a lasting IO error the line is dropped.
+                    if (tryCount < TryWriteCount)
+                    {
+                        SaveLog1(fileMsg, filename, Assembly_name, tryCount + 1);
+                    }
                 }
             }
          
@@ -99,9 +106,9 @@ namespace ObnoRex
         #region 老版
 
         /// <summary>
-        /// Same unbounded recursive retry as SaveLog1, writing to one fixed file per day.
+        /// Same bounded recursive retry as SaveLog1, writing to one fixed file per day.
         /// </summary>
-        public static void SaveLog2(string fileMsg)
+        public static void SaveLog2(string fileMsg, int tryCount = 0)
         {
             lock (obj_saveLog2)
             {
@@ -123,13 +130,15 @@ namespace ObnoRex
                 }
                 catch (Exception)
                 {
-
-                    SaveLog2(fileMsg);
+                    if (tryCount < TryWriteCount)
+                    {
+                        SaveLog2(fileMsg, tryCount + 1);
+                    }
                 }
             }
         }
         private static object obj_saveLog2 = new object();
-        public static void SaveLog3(string fileMsg, string id)
+        public static void SaveLog3(string fileMsg, string id, int tryCount = 0)
         {
             lock (obj_saveLog3)
             {
@@ -151,7 +160,10 @@ namespace ObnoRex
                 }
                 catch (Exception)
                 {
-                    SaveLog3(fileMsg, id);
+                    if (tryCount < TryWriteCount)
+                    {
+                        SaveLog3(fileMsg, id, tryCount + 1);
+                    }
                 }
             }
         }
