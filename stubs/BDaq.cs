@@ -13,6 +13,7 @@ namespace Automation.BDaq
     {
         Success = 0,
         ErrorPortOutOfRange = 1,
+        ErrorDeviceIO = 2,
     }
 
     public class DeviceInformation
@@ -48,6 +49,11 @@ namespace Automation.BDaq
     public class InstantDiCtrl
     {
         /// <summary>
+        /// 不是 Success 时 DI 口读取失败并返回它（输入线路故障），由测试设置
+        /// </summary>
+        public static ErrorCode ReadError = ErrorCode.Success;
+
+        /// <summary>
         /// 选择板卡，描述不是这块卡时抛出异常
         /// </summary>
         public DeviceInformation SelectedDevice
@@ -62,6 +68,8 @@ namespace Automation.BDaq
 
         public ErrorCode Read(int port, out byte data)
         {
+            data = 0;
+            if (ReadError != ErrorCode.Success) return ReadError;
             return Card.Read(port, out data);
         }
     }

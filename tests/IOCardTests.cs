@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
+using Automation.BDaq;
 using IO_Card_1730U;
 using Xunit;
 
@@ -51,6 +52,23 @@ namespace Tests
             card.Card_Start("PCI-1750,BID#0", 20);
             Assert.False(card.Results);
             Assert.Equal("无法加载板卡驱动！", card.Info);
+        }
+
+        [Fact]
+        public void FailedInputReadStopsPollingThoughOutputsRead()
+        {
+            IO_Card card = Start();
+            InstantDiCtrl.ReadError = ErrorCode.ErrorDeviceIO;
+            try
+            {
+                Pump(200);
+            }
+            finally
+            {
+                InstantDiCtrl.ReadError = ErrorCode.Success;
+            }
+            Assert.False(card.Results);
+            Assert.Equal("ErrorDeviceIO", card.Info);
         }
 
         [Fact]

@@ -96,7 +96,8 @@ namespace IO_Card_1730U
                 {
                     // Port 0 fills input1 and output1, and port 1 fills input2 and output2.
                     err = instantDiCtrl1.Read(i, out input1);
-                    err = instantDoCtrl1.Read(i, out output1);
+                    // 输入读失败时不再读输出，保留输入的错误码
+                    if (err == ErrorCode.Success) err = instantDoCtrl1.Read(i, out output1);
 
                 }
                 else
@@ -104,7 +105,7 @@ namespace IO_Card_1730U
                     if (i == 1)
                     {
                         err = instantDiCtrl1.Read(i, out input2);
-                        err = instantDoCtrl1.Read(i, out output2);
+                        if (err == ErrorCode.Success) err = instantDoCtrl1.Read(i, out output2);
                     }
                 }
                 // On error, polling stops first and the status is then set from the error code.
