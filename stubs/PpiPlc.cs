@@ -58,7 +58,8 @@ namespace Stubs
             byte[] data = new byte[0];
             if (request[17] == 0x05)
             {
-                Array.Copy(request, 35, V, address, 2 * count);
+                // 写入的字节数取自数据项的位长度（字节 33、34，高位在前）
+                Array.Copy(request, 35, V, address, (request[33] * 256 + request[34]) / 8);
             }
             else
             {

@@ -64,14 +64,18 @@ namespace Protocol.Socket_Uart.S7_200_PPI
         {
             // The connect result comes through OnConnect, which sets connected and signals
             // autoConnectEvent. The wait gives up after 1000 ms.
+            // 关闭过的Socket不能再连接，每次连接用新的Socket，丢掉没收完的帧
+            clientSocket.Close();
+            clientSocket = new Socket(hostEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            this.buffer = null;
             using (SocketAsyncEventArgs _ConnectSocketAsyncEventArg = new SocketAsyncEventArgs())
             {
                 // 用户令牌赋初值clientSocket
                 _ConnectSocketAsyncEventArg.UserToken = clientSocket;
                 _ConnectSocketAsyncEventArg.RemoteEndPoint = hostEndPoint;
                 _ConnectSocketAsyncEventArg.Completed += OnConnect;
-                // 异步连接
-                clientSocket.ConnectAsync(_ConnectSocketAsyncEventArg);
+                // 异步连接，同步完成时不触发Completed，直接调用
+                if (!clientSocket.ConnectAsync(_ConnectSocketAsyncEventArg)) OnConnect(clientSocket, _ConnectSocketAsyncEventArg);
                 // 阻塞1000ms
                 bool result = autoConnectEvent.WaitOne(1000);
                 if (connected)
@@ -163,11 +167,14 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                     // This uses the receive arguments created in Connect, so Listen does nothing
                     // useful before a successful Connect.
                     Socket s = lisnterSocketAsyncEventArgs.UserToken as Socket;
-                    s.ReceiveAsync(lisnterSocketAsyncEventArgs);
+                    // 同步完成时不触发Completed，直接处理
+                    if (!s.ReceiveAsync(lisnterSocketAsyncEventArgs)) OnReceive(s, lisnterSocketAsyncEventArgs);
                 }
             }
             catch (Exception ex)
             {
+                // 无法再接收，按断开处理
+                connected = false;
             }
         }
 
@@ -207,8 +214,10 @@ namespace Protocol.Socket_Uart.S7_200_PPI
         //接受数据
         private void OnReceive(object sender, SocketAsyncEventArgs e)
         {
+            // 重连后，旧Socket上的接收迟到完成，不再处理
+            if (e.UserToken != clientSocket) return;
             // Zero bytes transferred means the peer closed the connection. The socket is shut down
-            // and closed, and listeners receive the {0x00} marker.
+            // and closed, connected is cleared, and listeners receive the {0x00} marker.
             if (e.BytesTransferred == 0)
             {
                 try
@@ -229,22 +238,29 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                     }
 
                 }
+                connected = false;
                 //异常报警
                 byte[] buff = new byte[1] { 0x00 };
                 this.OnMsgReceived(buff);
             }
             else
             {
-                this.buffer = null;
+                byte[] head = this.buffer ?? new byte[0];
                 // The data is copied out of the shared 100-byte receive buffer, because the next
                 // ReceiveAsync reuses that buffer. A reply longer than 100 bytes arrives in more
-                // than one callback.
-                this.buffer = new byte[e.BytesTransferred];
+                // than one callback, so the pieces are joined after what came before.
+                this.buffer = new byte[head.Length + e.BytesTransferred];
+                head.CopyTo(this.buffer, 0);
                 for (int i = 0; i < e.BytesTransferred; i++)
                 {
-                    buffer[i] = e.Buffer[i];
+                    buffer[head.Length + i] = e.Buffer[i];
                 }
-                this.OnMsgReceived(this.buffer);
+                // 0x68开头的帧共有 长度字节+6 个字节，收满之前留到下一次接收
+                if (buffer[0] != 0x68 || (buffer.Length > 1 && buffer.Length >= buffer[1] + 6))
+                {
+                    this.OnMsgReceived(this.buffer);
+                    this.buffer = null;
+                }
                 // Re-arms the receive only after the handler has returned, so only one receive is
                 // outstanding at a time.
                 Listen();
@@ -310,6 +326,9 @@ namespace Protocol.Socket_Uart.S7_200_PPI
             bool flag = false;
             try
             {
+                // 先移除再订阅，重新打开时每个事件处理只订阅一次
+                this.StartListen -= new StartListeHandler(SimaticSocketClient_StartListen);
+                this.OnMsgReceived -= new ReceiveMsgHandler(SimaticSocketClient_OnMsgReceived);
                 this.StartListen += new StartListeHandler(SimaticSocketClient_StartListen);
                 this.OnMsgReceived += new ReceiveMsgHandler(SimaticSocketClient_OnMsgReceived);
                 flag = Connect();
@@ -398,8 +417,8 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                     if (time0 < 500)
                     {
                         // Success requires a second reply of exactly 24 bytes that also matches
-                        // the fixed pattern in Check.
-                        if (SendData.Length == 24 && Check(this.SendData))
+                        // the pattern in Check.
+                        if (SendData.Length == 24 && Check(this.SendData, stationNO))
                         {
                             flag = 0;
                         }
@@ -459,9 +478,8 @@ namespace Protocol.Socket_Uart.S7_200_PPI
             SendMSG[30] = Convert.ToByte((address * 8) % 256);
             SendMSG[31] = 0x00;
             SendMSG[32] = 0x04;
-            SendMSG[33] = 0x00;
-            // The data length is given in bits, 16 per word. The byte cast wraps once n reaches
-            // 16.
+            // The data length is given in bits, 16 per word, high byte first.
+            SendMSG[33] = (byte)((value.Length) * 2 * 8 / 256);
             SendMSG[34] = (byte)((value.Length) * 2 * 8);
             byte[] value0 = new byte[(value.Length) * 2];
             int i = 0;
@@ -511,7 +529,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                     }
                     if (time0 < 500)
                     {
-                        if (SendData.Length == 24 && Check(this.SendData))
+                        if (SendData.Length == 24 && Check(this.SendData, stationNO))
                         {
                             flag = 0;
                         }
@@ -614,18 +632,24 @@ namespace Protocol.Socket_Uart.S7_200_PPI
         }
 
         //检查反馈数据是否正确
-        private bool Check(byte[] by)
+        private bool Check(byte[] by, int stationNO)
         {
             // The reply must be at least 24 bytes long, or indexing throws. WriteVW checks the
             // length before calling this.
             byte[] newby = by;
+            // 源地址是PLC站号，校验和为第4到21字节之和取模256
+            int SUM = 0;
+            for (int i = 4; i <= 21; i++)
+            {
+                SUM = SUM + newby[i];
+            }
             if (newby[0] == 0x68 && newby[1] == 0x12 && newby[2] == 0x12 && newby[3] == 0x68
-                 && newby[4] == 0x00 && newby[5] == 0x02 && newby[6] == 0x08
+                 && newby[4] == 0x00 && newby[5] == (byte)stationNO && newby[6] == 0x08
                  && newby[7] == 0x32 && newby[8] == 0x03 && newby[9] == 0x00 && newby[10] == 0x00
                  && newby[11] == 0x00 && newby[12] == 0x00 && newby[13] == 0x00
                  && newby[14] == 0x02 && newby[15] == 0x00 && newby[16] == 0x01 && newby[17] == 0x00
                  && newby[18] == 0x00 && newby[19] == 0x05 && newby[20] == 0x01 && newby[21] == 0xFF
-                 && newby[22] == 0x47 && newby[23] == 0x16)
+                 && newby[22] == SUM % 256 && newby[23] == 0x16)
             {
                 return true;
             }
@@ -638,10 +662,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
         //释放客户端
         public void Dispose()
         {
-            if (clientSocket.Connected)
-            {
-                clientSocket.Close();
-            }
+            clientSocket.Close();
         }
     }
 }
