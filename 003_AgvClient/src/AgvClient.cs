@@ -255,8 +255,15 @@ namespace AgvClient
                     info[received.Length + i] = e.Buffer[i];
                 }
                 //应答以CR结尾，没收完时留到下一次接收
-                received = info[info.Length - 1] == (byte)'\r' ? new byte[0] : info;
-                if (received.Length == 0) OnMsgReceived(info);
+                if (info[info.Length - 1] == (byte)'\r')
+                {
+                    received = new byte[0];
+                    OnMsgReceived(info);
+                }
+                else
+                {
+                    received = info;
+                }
                 // The receive is re-armed after each message; without this no further replies are
                 // read.
                 Listen();
@@ -373,6 +380,16 @@ namespace AgvClient
             return bcc.ToString("X2");
         }
         /// <summary>
+        /// 上一条指令超时时，先等它迟到的应答（最多500毫秒），免得被当成下一条指令的应答
+        /// </summary>
+        private void WaitLateReply()
+        {
+            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
+            {
+                Thread.Sleep(1);
+            }
+        }
+        /// <summary>
         /// 写DM值
         /// 0 代表写成功
         /// -1 代表写入失败
@@ -402,11 +419,7 @@ namespace AgvClient
             // and CR. The FCS covers everything from '@' through the data.
             ms += FCS(ms) + "*" + '\r';
 
-            // 上一条指令超时时，先等它迟到的应答（最多500毫秒）
-            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
-            {
-                Thread.Sleep(1);
-            }
+            WaitLateReply();
             // The state must be set before Send, otherwise a fast reply could arrive while the
             // state is still 0 and be dropped.
             this.SendOrRecv = (byte)1;
@@ -469,11 +482,7 @@ namespace AgvClient
             ms = "@" + PlcNo + "RD" + mAddress + "0001";
             ms += FCS(ms) + "*" + '\r';
 
-            // 上一条指令超时时，先等它迟到的应答（最多500毫秒）
-            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
-            {
-                Thread.Sleep(1);
-            }
+            WaitLateReply();
             this.SendOrRecv = (byte)3;
             int timeCount = 0;
             Send(ms);
@@ -531,11 +540,7 @@ namespace AgvClient
             ms = "@" + PlcNo + "RH" + mAddress + "0001";
             ms += FCS(ms) + "*" + '\r';
 
-            // 上一条指令超时时，先等它迟到的应答（最多500毫秒）
-            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
-            {
-                Thread.Sleep(1);
-            }
+            WaitLateReply();
             this.SendOrRecv = (byte)4;
             int timeCount = 0;
             Send(ms);
