@@ -26,7 +26,7 @@ namespace Tests
             int[] values;
             Assert.True(client.ReadPlcData((int)Cls_Plc_Info.Op_Info.addr_write_go, (int)Cls_Plc_Info.Op_Info.length_read, out values));
             Assert.Equal(new[] { 300, 0, 0, 0, 1, 0, 0, 0, 0, 0, 65535 }, values);
-            Assert.True(client.ReadPlcData(504, 1, out values));
+            Assert.True(client.ReadPlcData((int)Cls_Plc_Info.Op_Info.addr_mb, 1, out values));
             Assert.Equal(new[] { 1 }, values);
             client.CloseLinkPLC();
             plc.Stop();

@@ -21,7 +21,7 @@ namespace AGVSystem.Cls
         /// <param name="port">PLC 端口号</param>
         public Cls_Mc_Mitsubishi(string hostName, int port, int PLCStaion)
         {
-            this.Plcport = PLCStaion;
+            this.PlcStation = PLCStaion;
             System.Net.IPAddress[] ipAddresses = System.Net.Dns.GetHostAddresses(hostName);
             // When the host resolves to several addresses, the last one is used.
             hostEndPoint = new System.Net.IPEndPoint(ipAddresses[ipAddresses.Length - 1], port);
@@ -286,16 +286,14 @@ namespace AGVSystem.Cls
         /// <returns></returns>
         public bool OpenLinkPLC()
         {
-            bool Recvba=false;
             // 先移除再订阅，重新打开时每个事件处理只订阅一次
-            StartListenThread -= OmronFINS_StartListenThread;
-            OnMsgReceived -= OmronFINS_OnMsgReceived;
-            OnSended -= OmronFINS_OnSended;
-            StartListenThread += OmronFINS_StartListenThread;
-            OnMsgReceived += OmronFINS_OnMsgReceived;
-            OnSended += OmronFINS_OnSended;
-            Recvba = Connect();
-            return Recvba;
+            StartListenThread -= MitsubishiSocketClient_StartListenThread;
+            OnMsgReceived -= MitsubishiSocketClient_OnMsgReceived;
+            OnSended -= MitsubishiSocketClient_OnSended;
+            StartListenThread += MitsubishiSocketClient_StartListenThread;
+            OnMsgReceived += MitsubishiSocketClient_OnMsgReceived;
+            OnSended += MitsubishiSocketClient_OnSended;
+            return Connect();
         }
 
         /// <summary>
@@ -325,7 +323,7 @@ namespace AGVSystem.Cls
 
         #region 事件
         private byte[] RecvBack;
-        private void OmronFINS_OnSended(bool successorfalse)
+        private void MitsubishiSocketClient_OnSended(bool successorfalse)
         {
             ///发送完成
             if (successorfalse)
@@ -337,7 +335,7 @@ namespace AGVSystem.Cls
         }
 
         private bool SendmessHas = false;
-        private void OmronFINS_OnMsgReceived(byte[] info)
+        private void MitsubishiSocketClient_OnMsgReceived(byte[] info)
         {
             if(SendmessHas)
             {
@@ -345,13 +343,7 @@ namespace AGVSystem.Cls
                 {
                     if(info.Length>24)
                     { 
-                        string Recvba = "";
-                        for (int i = 0; i < 24; i++)
-                        {
-                            Recvba += info[i].ToString("X").PadLeft(2, '0');
-                        }
-
-                        if (int.Parse(info[23].ToString("X").Trim(), System.Globalization.NumberStyles.HexNumber) == Plcport)
+                        if (info[23] == PlcStation)
                         {
                             PCS = info[19];
                             PLCS = info[23];
@@ -397,8 +389,8 @@ namespace AGVSystem.Cls
             }
         }
         private byte PCS, PLCS;
-        private int Plcport;
-        private void OmronFINS_StartListenThread()
+        private int PlcStation;
+        private void MitsubishiSocketClient_StartListenThread()
         {
             Listen();
         }

@@ -55,8 +55,7 @@ namespace AGVSystem.Cls
         {
             // Win32 returns nonzero on success and 0 on failure, and a null value deletes the key.
             // A file name without a path is looked up in the Windows directory.
-            long Result = WritePrivateProfileString(Section, Key, value, file);
-            return Result;
+            return WritePrivateProfileString(Section, Key, value, file);
         }
         #endregion
 
