@@ -76,7 +76,7 @@ namespace AgvClient
             clientSocket.Close();
             clientSocket = new Socket(hostEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             received = new byte[0];
-            this.SendOrRecv = (byte)0;
+            this.SendOrRecv = 0;
             using (SocketAsyncEventArgs connectSocketAsyncEventArgs = new SocketAsyncEventArgs())
             {
                 connectSocketAsyncEventArgs.UserToken = clientSocket;
@@ -120,7 +120,6 @@ namespace AgvClient
         {
             if (connected)  //如果Soket已经连接，测向Soket投送消息
             {
-                EventHandler<System.Net.Sockets.SocketAsyncEventArgs> PreProcxxxx = null;
                 byte[] byteArray = Encoding.Default.GetBytes(mes);
 
                 SocketAsyncEventArgs senderSocketAsyncEventArgs = null;
@@ -141,16 +140,14 @@ namespace AgvClient
                     // The pooled object is bound to this socket; after a reconnect with a new
                     // socket the pooled objects would still point at the old one.
                     senderSocketAsyncEventArgs.RemoteEndPoint = clientSocket.RemoteEndPoint;
-                    if (PreProcxxxx == null)
-                        PreProcxxxx = (sender, _e) =>
+                    senderSocketAsyncEventArgs.Completed += (sender, _e) =>
+                    {
+                        //发送完成后放回对象池
+                        lock (s_lst)
                         {
-                            //发送完成后放回对象池
-                            lock (s_lst)
-                            {
-                                this.s_lst.Add(senderSocketAsyncEventArgs);
-                            }
-                        };
-                    senderSocketAsyncEventArgs.Completed += PreProcxxxx;
+                            this.s_lst.Add(senderSocketAsyncEventArgs);
+                        }
+                    };
                 }
                 senderSocketAsyncEventArgs.SetBuffer(byteArray, 0, byteArray.Length);
                 //输出指令
@@ -255,7 +252,7 @@ namespace AgvClient
                     info[received.Length + i] = e.Buffer[i];
                 }
                 //应答以CR结尾，没收完时留到下一次接收
-                if (info[info.Length - 1] == (byte)'\r')
+                if (info[info.Length - 1] == '\r')
                 {
                     received = new byte[0];
                     OnMsgReceived(info);
@@ -279,62 +276,62 @@ namespace AgvClient
             // A first byte of 0 marks the one-byte disconnect notice from OnReceive. In that case
             // the pending reply slot gets a one-byte zero array, which fails the length checks in
             // the read and write methods.
-            if (info[0] != (byte)0)
+            if (info[0] != 0)
             {
                 // Any reply received while the state is 0 is discarded. Only one request may be
                 // outstanding at a time, since a single state field routes each reply.
-                if (this.SendOrRecv == (byte)1)
+                if (this.SendOrRecv == 1)
                 {
                     SendDataPro = info;
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
                 }
-                else if (this.SendOrRecv == (byte)2)
+                else if (this.SendOrRecv == 2)
                 {
                     SendData = info;
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
 
                 }
-                else if (this.SendOrRecv == (byte)3)
+                else if (this.SendOrRecv == 3)
                 {
 
                     RecvDataPro = info;
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
 
                 }
-                else if (this.SendOrRecv == (byte)4)
+                else if (this.SendOrRecv == 4)
                 {
                     RecvData = info;
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
 
                 }
-                else if (this.SendOrRecv == (byte)5)
+                else if (this.SendOrRecv == 5)
                 {
                     //超时指令迟到的应答，丢弃
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
                 }
             }
             else
             {
-                if (this.SendOrRecv == (byte)1)
+                if (this.SendOrRecv == 1)
                 {
                     this.SendDataPro = new byte[1];
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
                 }
-                else if (this.SendOrRecv == (byte)2)
+                else if (this.SendOrRecv == 2)
                 {
                     this.SendData = new byte[1];
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
 
                 }
-                else if (this.SendOrRecv == (byte)3)
+                else if (this.SendOrRecv == 3)
                 {
                     this.RecvDataPro = new byte[1];
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
                 }
-                else if (this.SendOrRecv == (byte)4)
+                else if (this.SendOrRecv == 4)
                 {
                     this.RecvData = new byte[1];
-                    this.SendOrRecv = (byte)0;
+                    this.SendOrRecv = 0;
                 }
             }
         }
@@ -375,7 +372,7 @@ namespace AgvClient
             for (int i = 0; i < Value.Length; i++)
             {
                 byte[] bytevalue = Encoding.ASCII.GetBytes(Value.Substring(i, 1));
-                bcc ^= (int)bytevalue[0];
+                bcc ^= bytevalue[0];
             }
             return bcc.ToString("X2");
         }
@@ -384,7 +381,7 @@ namespace AgvClient
         /// </summary>
         private void WaitLateReply()
         {
-            for (int wait = 0; SendOrRecv == (byte)5 && wait < 500; wait++)
+            for (int wait = 0; SendOrRecv == 5 && wait < 500; wait++)
             {
                 Thread.Sleep(1);
             }
@@ -403,18 +400,15 @@ namespace AgvClient
 
             int writeState = -1;
             string ms = "";
-            //value格式
-            string mvalue = "";
             //地址格式
             string mAddress = "";
-            string wValue = value;
             // Addresses are zero-padded to four digits; an address above 9999 yields five digits
             // and a malformed frame.
             mAddress = address.ToString().PadLeft(4, '0');
             stationNO = stationNO.PadLeft(2, '0');
             // value is sent as given, so the caller must supply it already in the PLC's
             // four-hex-digit word format.
-            ms = "@" + stationNO + "WD" + mAddress + wValue;
+            ms = "@" + stationNO + "WD" + mAddress + value;
             // The frame is "@" + station + code + address + data, then a two-digit hex FCS, "*"
             // and CR. The FCS covers everything from '@' through the data.
             ms += FCS(ms) + "*" + '\r';
@@ -422,13 +416,13 @@ namespace AgvClient
             WaitLateReply();
             // The state must be set before Send, otherwise a fast reply could arrive while the
             // state is still 0 and be dropped.
-            this.SendOrRecv = (byte)1;
+            this.SendOrRecv = 1;
             int timeCount = 0;
             Send(ms);
             // Polls once per millisecond for up to 500 iterations, so the wait is at least half a
             // second; Sleep granularity can stretch it further. OnMsgReceived resets SendOrRecv to
             // 0 when a reply arrives.
-            while (SendOrRecv != (byte)0 && timeCount < 500)
+            while (SendOrRecv != 0 && timeCount < 500)
             {
                 Thread.Sleep(1);
                 timeCount++;
@@ -455,7 +449,7 @@ namespace AgvClient
             {
                 // On timeout the state becomes 5, so a late reply is dropped instead of being
                 // stored as the answer to the next command.
-                SendOrRecv = (byte)5;
+                SendOrRecv = 5;
             }
             return writeState;
         }
@@ -483,10 +477,10 @@ namespace AgvClient
             ms += FCS(ms) + "*" + '\r';
 
             WaitLateReply();
-            this.SendOrRecv = (byte)3;
+            this.SendOrRecv = 3;
             int timeCount = 0;
             Send(ms);
-            while (SendOrRecv != (byte)0 && timeCount < 500)
+            while (SendOrRecv != 0 && timeCount < 500)
             {
                 Thread.Sleep(1);
                 timeCount++;
@@ -512,7 +506,7 @@ namespace AgvClient
             }
             else
             {
-                SendOrRecv = (byte)5;
+                SendOrRecv = 5;
             }
             return readState;
         }
@@ -541,10 +535,10 @@ namespace AgvClient
             ms += FCS(ms) + "*" + '\r';
 
             WaitLateReply();
-            this.SendOrRecv = (byte)4;
+            this.SendOrRecv = 4;
             int timeCount = 0;
             Send(ms);
-            while (SendOrRecv != (byte)0 && timeCount < 500)
+            while (SendOrRecv != 0 && timeCount < 500)
             {
                 Thread.Sleep(1);
                 timeCount++;
@@ -564,7 +558,7 @@ namespace AgvClient
             }
             else
             {
-                SendOrRecv = (byte)5;
+                SendOrRecv = 5;
             }
             return readState;
         }
