@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Nancy;
 using Nancy.ModelBinding;
 
@@ -12,8 +11,6 @@ namespace ObnoRex
     {
         public APIContainer()
         {
-            Dictionary<int, string> checkNumberList = new Dictionary<int, string>();
-
             Get("api/get", parameters =>
             {
                 return GetStr(parameters);

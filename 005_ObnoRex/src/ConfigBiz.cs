@@ -16,7 +16,7 @@ namespace ObnoRex
         /// lifetime errors are no longer retried.
         /// </summary>
         private const int TryReadWriteCount = 10;
-        private string xmlPath;
+        private string configPath;
 
         // 读写锁
         private readonly ReaderWriterLockSlim objlock;
@@ -25,7 +25,7 @@ namespace ObnoRex
 
         public ConfigBiz()
         {
-            xmlPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/";
+            configPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "/Config/";
             // 重试时同一线程再次进入锁
             objlock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         }
@@ -42,28 +42,28 @@ namespace ObnoRex
             objlock.EnterWriteLock();
             try
             {
-                string filename = typeof(T).Name.ToString() + ".json";  // 文件名以类名命名
-                if (!Directory.Exists(xmlPath))
+                string filename = typeof(T).Name + ".json";  // 文件名以类名命名
+                if (!Directory.Exists(configPath))
                 {
-                    Directory.CreateDirectory(xmlPath);
+                    Directory.CreateDirectory(configPath);
                 }
 
                 // File.WriteAllText below creates or truncates the file in either case, so both
                 // branches leave the same result.
-                if (!File.Exists(xmlPath + filename))
+                if (!File.Exists(configPath + filename))
                 {
-                    FileStream stream = new FileStream(xmlPath + filename, FileMode.Create, FileAccess.ReadWrite);
+                    FileStream stream = new FileStream(configPath + filename, FileMode.Create, FileAccess.ReadWrite);
                     stream.Close();
                 }
                 else
                 {
-                    FileInfo Fi = new FileInfo(xmlPath + filename);
+                    FileInfo Fi = new FileInfo(configPath + filename);
                     Fi.Delete();
-                    FileStream stream = new FileStream(xmlPath + filename, FileMode.Create, FileAccess.ReadWrite);
+                    FileStream stream = new FileStream(configPath + filename, FileMode.Create, FileAccess.ReadWrite);
                     stream.Close();
                 }
                 // 直接创建路径下的文件
-                File.WriteAllText(xmlPath + filename, JsonConvert.SerializeObject(parm, Formatting.Indented));
+                File.WriteAllText(configPath + filename, JsonConvert.SerializeObject(parm, Formatting.Indented));
                 return true;
             }
             catch (Exception ex)
@@ -97,19 +97,19 @@ namespace ObnoRex
             objlock.EnterReadLock();
             try
             {
-                string filename = typeof(T).Name.ToString() + ".json";
-                if (!Directory.Exists(xmlPath))
+                string filename = typeof(T).Name + ".json";
+                if (!Directory.Exists(configPath))
                 {
-                    Directory.CreateDirectory(xmlPath);
+                    Directory.CreateDirectory(configPath);
                 }
 
-                if (!File.Exists(xmlPath + filename))
+                if (!File.Exists(configPath + filename))
                 {
-                    FileStream stream = new FileStream(xmlPath + filename, FileMode.Create, FileAccess.ReadWrite);
+                    FileStream stream = new FileStream(configPath + filename, FileMode.Create, FileAccess.ReadWrite);
                     stream.Close();
                     return null;
                 }
-                string strs = File.ReadAllText(xmlPath + filename);
+                string strs = File.ReadAllText(configPath + filename);
                 return strs;
             }
             catch (Exception ex)

@@ -34,7 +34,7 @@ namespace ObnoRex
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Retries recursively at most TryWriteCount times while holding the lock; after
                     // a lasting IO error the line is dropped.
@@ -64,7 +64,7 @@ namespace ObnoRex
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // A failure falls back to SaveLog1, which writes to the same path.
                     SaveLog1(fileMsg, filename, Assembly_name);
@@ -82,7 +82,7 @@ namespace ObnoRex
         /// Both regions build the same path; the date folder changes at local midnight, so logs
         /// split per day.
         /// </summary>
-        private static string GetFilePath1(string str, string Assembly_Name)
+        private static string GetFilePath1(string filename, string Assembly_Name)
         {
             #region 记录日志到mosun
             string path1 = Application.StartupPath + "\\log\\" + DateTime.Now.ToString("yyyyMMdd") + "\\" + Assembly_Name;
@@ -100,7 +100,7 @@ namespace ObnoRex
             }
             #endregion
 
-            return path2 + "\\" + str + "_.log";
+            return path2 + "\\" + filename + "_.log";
         }
 
         #region 老版
