@@ -77,17 +77,15 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                 // 异步连接，同步完成时不触发Completed，直接调用
                 if (!clientSocket.ConnectAsync(_ConnectSocketAsyncEventArg)) OnConnect(clientSocket, _ConnectSocketAsyncEventArg);
                 // 阻塞1000ms
-                bool result = autoConnectEvent.WaitOne(1000);
+                autoConnectEvent.WaitOne(1000);
                 if (connected)
                 {
-                    this.lisnterSocketAsyncEventArgs = null;
                     this.lisnterSocketAsyncEventArgs = new SocketAsyncEventArgs();
                     // 用户令牌赋值clientSocket 
                     this.lisnterSocketAsyncEventArgs.UserToken = clientSocket;
                     // 初始化缓冲区
-                    this.buffer1 = null;
-                    this.buffer1 = new Byte[100];
-                    this.lisnterSocketAsyncEventArgs.SetBuffer(this.buffer1, 0, this.buffer1.Length);
+                    this.receiveBuffer = new Byte[100];
+                    this.lisnterSocketAsyncEventArgs.SetBuffer(this.receiveBuffer, 0, this.receiveBuffer.Length);
                     this.lisnterSocketAsyncEventArgs.Completed += OnReceive;
                     // StartListen must already have a subscriber, otherwise this call throws.
                     // OpenLinkPLC subscribes before calling Connect.
@@ -120,7 +118,6 @@ namespace Protocol.Socket_Uart.S7_200_PPI
         {
             if (this.connected)
             {
-                Byte[] info = mes;
                 SocketAsyncEventArgs senderSocketAsyncEventArgs = null;
                 // Send arguments are pooled. Each one is taken from the end of s_lst and put back
                 // by its own Completed handler once the send finishes.
@@ -147,7 +144,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                         }
                     };
                 }
-                senderSocketAsyncEventArgs.SetBuffer(info, 0, info.Length);
+                senderSocketAsyncEventArgs.SetBuffer(mes, 0, mes.Length);
                 this.clientSocket.SendAsync(senderSocketAsyncEventArgs);
             }
             else
@@ -171,7 +168,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                     if (!s.ReceiveAsync(lisnterSocketAsyncEventArgs)) OnReceive(s, lisnterSocketAsyncEventArgs);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 无法再接收，按断开处理
                 connected = false;
@@ -188,7 +185,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                 // Close still runs.
                 clientSocket.Shutdown(SocketShutdown.Both);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             finally
@@ -197,7 +194,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                 {
                     clientSocket.Close();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
@@ -208,7 +205,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
 
 
 
-        byte[] buffer1;
+        byte[] receiveBuffer;
         byte[] buffer;
 
         //接受数据
@@ -481,17 +478,17 @@ namespace Protocol.Socket_Uart.S7_200_PPI
             // The data length is given in bits, 16 per word, high byte first.
             SendMSG[33] = (byte)((value.Length) * 2 * 8 / 256);
             SendMSG[34] = (byte)((value.Length) * 2 * 8);
-            byte[] value0 = new byte[(value.Length) * 2];
+            byte[] valueBytes = new byte[(value.Length) * 2];
             int i = 0;
             foreach (int v in value)
             {
                 // Each value goes in high byte first. For example, 300 becomes 0x01 0x2C. Values
                 // outside 0..65535 throw OverflowException.
-                value0[i] = Convert.ToByte(v / 256);
-                value0[i + 1] = Convert.ToByte(v % 256);
+                valueBytes[i] = Convert.ToByte(v / 256);
+                valueBytes[i + 1] = Convert.ToByte(v % 256);
                 i = i + 2;
             }
-            Array.Copy(value0, 0, SendMSG, 35, value0.Length);
+            Array.Copy(valueBytes, 0, SendMSG, 35, valueBytes.Length);
             int SUM = 0;
             // The sum covers byte 4 up to the byte before the checksum, the same range as the
             // fixed frame when n = 1.
@@ -557,7 +554,7 @@ namespace Protocol.Socket_Uart.S7_200_PPI
             int SUM = 0;
             for (int i = 4; i <= 30; i++)
             {
-                SUM = SUM + Convert.ToInt32(SendMSG[i]);
+                SUM = SUM + SendMSG[i];
             }
             SendMSG[31] = Convert.ToByte(SUM % 256);
             Receive[0] = 0x10;
@@ -593,15 +590,15 @@ namespace Protocol.Socket_Uart.S7_200_PPI
                         if (RecvData.Length >= 25 + (length) * 2)
                         {
                             flag = 0;
-                            byte[] value0 = new byte[(length) * 2];
-                            Array.Copy(RecvData, 25, value0, 0, value0.Length);
+                            byte[] valueBytes = new byte[(length) * 2];
+                            Array.Copy(RecvData, 25, valueBytes, 0, valueBytes.Length);
                             int j = 0;
                             for (int i = 0; i < length; i++)
                             {
                                 // Both branches give hi*256+lo, because a zero high byte
                                 // contributes nothing. For example, 0x01 0x2C gives 300.
-                                if (value0[j] > 0x00) value[i] = value0[j] * 256 + value0[j + 1];
-                                else value[i] = value0[j + 1];
+                                if (valueBytes[j] > 0x00) value[i] = valueBytes[j] * 256 + valueBytes[j + 1];
+                                else value[i] = valueBytes[j + 1];
                                 j = j + 2;
                             }
                         }
@@ -632,24 +629,23 @@ namespace Protocol.Socket_Uart.S7_200_PPI
         }
 
         //检查反馈数据是否正确
-        private bool Check(byte[] by, int stationNO)
+        private bool Check(byte[] reply, int stationNO)
         {
             // The reply must be at least 24 bytes long, or indexing throws. WriteVW checks the
             // length before calling this.
-            byte[] newby = by;
             // 源地址是PLC站号，校验和为第4到21字节之和取模256
             int SUM = 0;
             for (int i = 4; i <= 21; i++)
             {
-                SUM = SUM + newby[i];
+                SUM = SUM + reply[i];
             }
-            if (newby[0] == 0x68 && newby[1] == 0x12 && newby[2] == 0x12 && newby[3] == 0x68
-                 && newby[4] == 0x00 && newby[5] == (byte)stationNO && newby[6] == 0x08
-                 && newby[7] == 0x32 && newby[8] == 0x03 && newby[9] == 0x00 && newby[10] == 0x00
-                 && newby[11] == 0x00 && newby[12] == 0x00 && newby[13] == 0x00
-                 && newby[14] == 0x02 && newby[15] == 0x00 && newby[16] == 0x01 && newby[17] == 0x00
-                 && newby[18] == 0x00 && newby[19] == 0x05 && newby[20] == 0x01 && newby[21] == 0xFF
-                 && newby[22] == SUM % 256 && newby[23] == 0x16)
+            if (reply[0] == 0x68 && reply[1] == 0x12 && reply[2] == 0x12 && reply[3] == 0x68
+                 && reply[4] == 0x00 && reply[5] == (byte)stationNO && reply[6] == 0x08
+                 && reply[7] == 0x32 && reply[8] == 0x03 && reply[9] == 0x00 && reply[10] == 0x00
+                 && reply[11] == 0x00 && reply[12] == 0x00 && reply[13] == 0x00
+                 && reply[14] == 0x02 && reply[15] == 0x00 && reply[16] == 0x01 && reply[17] == 0x00
+                 && reply[18] == 0x00 && reply[19] == 0x05 && reply[20] == 0x01 && reply[21] == 0xFF
+                 && reply[22] == SUM % 256 && reply[23] == 0x16)
             {
                 return true;
             }
