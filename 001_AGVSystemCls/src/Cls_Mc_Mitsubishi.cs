@@ -90,8 +90,6 @@ namespace AGVSystem.Cls
             if (this.connected)
             {
                 #region use sender pool
-                byte[] byteMessage = message;
-
                 SocketAsyncEventArgs senderSocketAsyncEventArgs = null;
 
                 lock (s_lst)
@@ -119,7 +117,7 @@ namespace AGVSystem.Cls
                         }
                     };
                 }
-                senderSocketAsyncEventArgs.SetBuffer(byteMessage, 0, byteMessage.Length);
+                senderSocketAsyncEventArgs.SetBuffer(message, 0, message.Length);
                 if (!clientSocket.SendAsync(senderSocketAsyncEventArgs))
                 {
                     // 同步完成时不触发Completed，直接放回对象池
@@ -175,8 +173,7 @@ namespace AGVSystem.Cls
             {
                 // The whole 255-byte buffer is passed on, not just the BytesTransferred bytes, so
                 // trailing bytes can hold data from an earlier reply.
-                byte[] byteMessage = e.Buffer;
-                OnMsgReceived(byteMessage);
+                OnMsgReceived(e.Buffer);
                 // Re-arm the receive so the next reply is caught.
                 Listen();
             }
